@@ -1,0 +1,213 @@
+using FSharpx.TypeProviders;
+using Microsoft.FSharp.Core;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Packaging;
+using System.Windows;
+using System.Windows.Controls;
+using Timer = System.Windows.Forms.Timer;
+using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
+using XamlFile = FSharpx.TypeProviders.XamlProvider.XamlFile;
+static public partial class MainApp {
+  /// <summary>
+  /// These properties read the AnimationState fields on every access, so they only hold values
+  /// after Main has assigned them.
+  /// </summary>
+  static public List<MemoryStream> bitmapList => Animation.AnimationState.Frames;
+  static public FSharpRef<bool> isAnimated => Animation.AnimationState.AnimatedFlag;
+  static public FSharpRef<int> frameRate => Animation.AnimationState.FrameRateValue;
+  static public FSharpRef<int> lastFrame => Animation.AnimationState.LastFrameIndex;
+  static public FSharpRef<long> startTime => Animation.AnimationState.StartTimeTicks;
+  static public Timer timer => Animation.AnimationState.FrameTimer;
+  [Serializable]
+  internal class TimerTickAdder : FSharpFunc<EventHandler,Unit> {
+    public readonly Timer eventTarget;
+    internal TimerTickAdder(Timer eventTarget) => this.eventTarget = eventTarget;
+    public override Unit Invoke(EventHandler eventDelegate) {
+      this.eventTarget.Tick += eventDelegate;
+      return null;
+    }
+  }
+  [Serializable]
+  internal class TimerTickRemover : FSharpFunc<EventHandler,Unit> {
+    public readonly Timer eventTarget;
+    internal TimerTickRemover(Timer eventTarget) => this.eventTarget = eventTarget;
+    public override Unit Invoke(EventHandler eventDelegate) {
+      this.eventTarget.Tick -= eventDelegate;
+      return null;
+    }
+  }
+  [Serializable]
+  internal sealed class EventHandlerAdapter {
+    public readonly FSharpFunc<object,FSharpFunc<EventArgs,Unit>> callback;
+    public EventHandlerAdapter(FSharpFunc<object,FSharpFunc<EventArgs,Unit>> callback) => this.callback = callback;
+    internal void Invoke(object sender, EventArgs e) => FSharpFunc<object,System.EventArgs>.InvokeFast<Unit>(callback,sender,e);
+  }
+  [Serializable]
+  internal class EventHandlerFactory : FSharpFunc<FSharpFunc<object,FSharpFunc<EventArgs,Unit>>,EventHandler> {
+    public override EventHandler Invoke(FSharpFunc<object,FSharpFunc<EventArgs,Unit>> callback) => new EventHandler(new EventHandlerAdapter(callback).Invoke);
+  }
+  [Serializable]
+  internal sealed class WindowHolder {
+    public XamlFile window;
+    public WindowHolder(XamlFile window) => this.window = window;
+  }
+  [Serializable]
+  internal partial class WindowCallback : FSharpFunc<EventArgs,Unit> {
+    public readonly XamlFile window;
+    internal WindowCallback(XamlFile window) => this.window = window;
+  }
+  [Serializable]
+  internal class FrameUriBuilder : FSharpFunc<int,Uri> {
+    /// <summary>
+    /// Builds a relative part URI from the number formatted with the invariant culture, e.g. 12
+    /// gives "/12.jxr", so part names do not depend on the user's locale.
+    /// </summary>
+    public override Uri Invoke(int num) => new Uri("/" + (((object)num != null) ? (((object)num is IFormattable) ? ((IFormattable)((object)num)).ToString(null,CultureInfo.InvariantCulture) : ((object)num).ToString()) : "") + ".jxr",UriKind.Relative);
+  }
+  [Serializable]
+  internal class FrameCopier : FSharpFunc<int,Unit> {
+    public readonly Package package;
+    public readonly FSharpFunc<int,Uri> getImageUri;
+    internal FrameCopier(Package package, FSharpFunc<int,Uri> getImageUri) {
+      this.package = package;
+      this.getImageUri = getImageUri;
+    }
+    public override Unit Invoke(int currentFrame) {
+      // Copies parts "/N.jxr" from the starting number upward and stops at the first number with
+      // no part, so frames after a gap in the numbering are never loaded.
+      while (true) {
+        if (!this.package.PartExists(this.getImageUri.Invoke(currentFrame))) {
+          return null;
+        }
+        Stream stream = this.package.GetPart(this.getImageUri.Invoke(currentFrame)).GetStream();
+        // Sizing the buffer from the part length avoids regrowth during the copy; a part over
+        // int.MaxValue bytes overflows the int cast.
+        MemoryStream memoryStream = new MemoryStream((int)stream.Length);
+        stream.CopyTo(memoryStream);
+        // Frames are appended to the shared list, so an index in the list is the offset from the
+        // starting number, not the part number itself.
+        MainApp.bitmapList.Add(memoryStream);
+        currentFrame++;
+      }
+    }
+  }
+  [Serializable]
+  internal partial class WindowFileCallback : FSharpFunc<string,Unit> {
+    public readonly XamlFile window;
+    internal WindowFileCallback(XamlFile window) => this.window = window;
+  }
+  [Serializable]
+  internal class MenuClickAdder : FSharpFunc<RoutedEventHandler,Unit> {
+    public readonly MenuItem eventTarget;
+    internal MenuClickAdder(MenuItem eventTarget) => this.eventTarget = eventTarget;
+    public override Unit Invoke(RoutedEventHandler eventDelegate) {
+      this.eventTarget.Click += eventDelegate;
+      return null;
+    }
+  }
+  [Serializable]
+  internal class MenuClickRemover : FSharpFunc<RoutedEventHandler,Unit> {
+    public readonly MenuItem eventTarget;
+    internal MenuClickRemover(MenuItem eventTarget) => this.eventTarget = eventTarget;
+    public override Unit Invoke(RoutedEventHandler eventDelegate) {
+      this.eventTarget.Click -= eventDelegate;
+      return null;
+    }
+  }
+  [Serializable]
+  internal sealed class RoutedEventAdapter {
+    public readonly FSharpFunc<object,FSharpFunc<RoutedEventArgs,Unit>> callback;
+    public RoutedEventAdapter(FSharpFunc<object,FSharpFunc<RoutedEventArgs,Unit>> callback) => this.callback = callback;
+    internal void Invoke(object sender, RoutedEventArgs e) => FSharpFunc<object,System.Windows.RoutedEventArgs>.InvokeFast<Unit>(callback,sender,e);
+  }
+  [Serializable]
+  internal class RoutedEventHandlerFactory : FSharpFunc<FSharpFunc<object,FSharpFunc<RoutedEventArgs,Unit>>,RoutedEventHandler> {
+    public override RoutedEventHandler Invoke(FSharpFunc<object,FSharpFunc<RoutedEventArgs,Unit>> callback) => new RoutedEventHandler(new RoutedEventAdapter(callback).Invoke);
+  }
+  [Serializable]
+  internal class OpenFileHandler : FSharpFunc<RoutedEventArgs,Unit> {
+    public readonly FSharpFunc<string,Unit> openFile;
+    internal OpenFileHandler(FSharpFunc<string,Unit> openFile) => this.openFile = openFile;
+    public override Unit Invoke(RoutedEventArgs o) {
+      OpenFileDialog openFileDialog = new OpenFileDialog();
+      openFileDialog.Filter = "Animated JEPG XR files (*.ajxr)|*.ajxr";
+      openFileDialog.ShowDialog();
+      // A cancelled dialog leaves FileName empty, which File.Exists rejects, so nothing is opened
+      // unless a real file was chosen.
+      if (File.Exists(openFileDialog.FileName)) return this.openFile.Invoke(openFileDialog.FileName);
+      return null;
+    }
+  }
+  [Serializable]
+  internal class WindowDropAdder : FSharpFunc<DragEventHandler,Unit> {
+    public readonly Window eventTarget;
+    internal WindowDropAdder(Window eventTarget) => this.eventTarget = eventTarget;
+    public override Unit Invoke(DragEventHandler eventDelegate) {
+      this.eventTarget.Drop += eventDelegate;
+      return null;
+    }
+  }
+  [Serializable]
+  internal class WindowDropRemover : FSharpFunc<DragEventHandler,Unit> {
+    public readonly Window eventTarget;
+    internal WindowDropRemover(Window eventTarget) => this.eventTarget = eventTarget;
+    public override Unit Invoke(DragEventHandler eventDelegate) {
+      this.eventTarget.Drop -= eventDelegate;
+      return null;
+    }
+  }
+  [Serializable]
+  internal sealed class DragEventAdapter {
+    public readonly FSharpFunc<object,FSharpFunc<DragEventArgs,Unit>> callback;
+    public DragEventAdapter(FSharpFunc<object,FSharpFunc<DragEventArgs,Unit>> callback) => this.callback = callback;
+    internal void Invoke(object sender, DragEventArgs e) => FSharpFunc<object,DragEventArgs>.InvokeFast<Unit>(callback,sender,e);
+  }
+  [Serializable]
+  internal class DragEventHandlerFactory : FSharpFunc<FSharpFunc<object,FSharpFunc<DragEventArgs,Unit>>,DragEventHandler> {
+    public override DragEventHandler Invoke(FSharpFunc<object,FSharpFunc<DragEventArgs,Unit>> callback) => new DragEventHandler(new DragEventAdapter(callback).Invoke);
+  }
+  [Serializable]
+  internal sealed class FileDropHandler {
+    public FSharpFunc<string,Unit> openFile;
+    public FileDropHandler(FSharpFunc<string,Unit> openFile) => this.openFile = openFile;
+    internal void Invoke(object sender, DragEventArgs e) {
+      // Only the first dropped path is opened; further files in the same drop are ignored, and a
+      // drop without file data does nothing.
+      if (e.Data.GetDataPresent(System.Windows.Forms.DataFormats.FileDrop)) this.openFile.Invoke(((string[])e.Data.GetData(System.Windows.Forms.DataFormats.FileDrop))[0]);
+    }
+  }
+}
+namespace Animation {
+  internal static class AnimationState {
+    internal static List<MemoryStream> Frames;
+    internal static FSharpRef<bool> AnimatedFlag;
+    internal static FSharpRef<int> FrameRateValue;
+    internal static FSharpRef<int> LastFrameIndex;
+    internal static FSharpRef<long> StartTimeTicks;
+    internal static Timer FrameTimer;
+    internal static int SpareCounter;
+    /// <summary>
+    /// WPF and the Windows Forms dialog both require the UI thread to be single-threaded apartment.
+    /// </summary>
+    [STAThread]
+    public static void Main() {
+      Frames = new List<MemoryStream>();
+      AnimatedFlag = new FSharpRef<bool>(false);
+      FrameRateValue = new FSharpRef<int>(0);
+      LastFrameIndex = new FSharpRef<int>(0);
+      StartTimeTicks = new FSharpRef<long>(0L);
+      Timer frameTimer = new Timer();
+      // A one-millisecond interval makes the timer tick as often as the message loop allows;
+      // Windows Forms timers cannot reach that rate, so playback timing cannot rely on the tick
+      // count.
+      frameTimer.Interval = 1;
+      FrameTimer = frameTimer;
+      // Run blocks until the window closes, so all state above has to be set up before the window
+      // is loaded.
+      new Application().Run(MainApp.loadWindow());
+    }
+  }
+}
