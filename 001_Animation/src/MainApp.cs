@@ -11,34 +11,6 @@ using Timer = System.Windows.Forms.Timer;
 using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
 using XamlFile = FSharpx.TypeProviders.XamlProvider.XamlFile;
 static public partial class MainApp {
-  /// <summary>
-  /// These properties read the AnimationState fields on every access, so they only hold values
-  /// after Main has assigned them.
-  /// </summary>
-  static public List<MemoryStream> bitmapList => Animation.AnimationState.Frames;
-  static public FSharpRef<bool> isAnimated => Animation.AnimationState.AnimatedFlag;
-  static public FSharpRef<int> frameRate => Animation.AnimationState.FrameRateValue;
-  static public FSharpRef<int> lastFrame => Animation.AnimationState.LastFrameIndex;
-  static public FSharpRef<long> startTime => Animation.AnimationState.StartTimeTicks;
-  static public Timer timer => Animation.AnimationState.FrameTimer;
-  [Serializable]
-  internal class TimerTickAdder : FSharpFunc<EventHandler,Unit> {
-    public readonly Timer eventTarget;
-    internal TimerTickAdder(Timer eventTarget) => this.eventTarget = eventTarget;
-    public override Unit Invoke(EventHandler eventDelegate) {
-      this.eventTarget.Tick += eventDelegate;
-      return null;
-    }
-  }
-  [Serializable]
-  internal class TimerTickRemover : FSharpFunc<EventHandler,Unit> {
-    public readonly Timer eventTarget;
-    internal TimerTickRemover(Timer eventTarget) => this.eventTarget = eventTarget;
-    public override Unit Invoke(EventHandler eventDelegate) {
-      this.eventTarget.Tick -= eventDelegate;
-      return null;
-    }
-  }
   [Serializable]
   internal sealed class EventHandlerAdapter {
     public readonly FSharpFunc<object,FSharpFunc<EventArgs,Unit>> callback;
@@ -46,18 +18,10 @@ static public partial class MainApp {
     internal void Invoke(object sender, EventArgs e) => FSharpFunc<object,System.EventArgs>.InvokeFast<Unit>(callback,sender,e);
   }
   [Serializable]
-  internal class EventHandlerFactory : FSharpFunc<FSharpFunc<object,FSharpFunc<EventArgs,Unit>>,EventHandler> {
-    public override EventHandler Invoke(FSharpFunc<object,FSharpFunc<EventArgs,Unit>> callback) => new EventHandler(new EventHandlerAdapter(callback).Invoke);
-  }
-  [Serializable]
-  internal sealed class WindowHolder {
-    public XamlFile window;
-    public WindowHolder(XamlFile window) => this.window = window;
-  }
-  [Serializable]
   internal partial class WindowCallback : FSharpFunc<EventArgs,Unit> {
     public readonly XamlFile window;
     internal WindowCallback(XamlFile window) => this.window = window;
+    public override Unit Invoke(EventArgs e) => new WindowArgsHandler(this.window).Invoke(e);
   }
   [Serializable]
   internal class FrameUriBuilder : FSharpFunc<int,Uri> {
@@ -98,6 +62,7 @@ static public partial class MainApp {
   internal partial class WindowFileCallback : FSharpFunc<string,Unit> {
     public readonly XamlFile window;
     internal WindowFileCallback(XamlFile window) => this.window = window;
+    public override Unit Invoke(string path) { MainApp.drop(this.window, path); return null; }
   }
   [Serializable]
   internal class MenuClickAdder : FSharpFunc<RoutedEventHandler,Unit> {
@@ -124,24 +89,6 @@ static public partial class MainApp {
     internal void Invoke(object sender, RoutedEventArgs e) => FSharpFunc<object,System.Windows.RoutedEventArgs>.InvokeFast<Unit>(callback,sender,e);
   }
   [Serializable]
-  internal class RoutedEventHandlerFactory : FSharpFunc<FSharpFunc<object,FSharpFunc<RoutedEventArgs,Unit>>,RoutedEventHandler> {
-    public override RoutedEventHandler Invoke(FSharpFunc<object,FSharpFunc<RoutedEventArgs,Unit>> callback) => new RoutedEventHandler(new RoutedEventAdapter(callback).Invoke);
-  }
-  [Serializable]
-  internal class OpenFileHandler : FSharpFunc<RoutedEventArgs,Unit> {
-    public readonly FSharpFunc<string,Unit> openFile;
-    internal OpenFileHandler(FSharpFunc<string,Unit> openFile) => this.openFile = openFile;
-    public override Unit Invoke(RoutedEventArgs o) {
-      OpenFileDialog openFileDialog = new OpenFileDialog();
-      openFileDialog.Filter = "Animated JEPG XR files (*.ajxr)|*.ajxr";
-      openFileDialog.ShowDialog();
-      // A cancelled dialog leaves FileName empty, which File.Exists rejects, so nothing is opened
-      // unless a real file was chosen.
-      if (File.Exists(openFileDialog.FileName)) return this.openFile.Invoke(openFileDialog.FileName);
-      return null;
-    }
-  }
-  [Serializable]
   internal class WindowDropAdder : FSharpFunc<DragEventHandler,Unit> {
     public readonly Window eventTarget;
     internal WindowDropAdder(Window eventTarget) => this.eventTarget = eventTarget;
@@ -164,20 +111,6 @@ static public partial class MainApp {
     public readonly FSharpFunc<object,FSharpFunc<DragEventArgs,Unit>> callback;
     public DragEventAdapter(FSharpFunc<object,FSharpFunc<DragEventArgs,Unit>> callback) => this.callback = callback;
     internal void Invoke(object sender, DragEventArgs e) => FSharpFunc<object,DragEventArgs>.InvokeFast<Unit>(callback,sender,e);
-  }
-  [Serializable]
-  internal class DragEventHandlerFactory : FSharpFunc<FSharpFunc<object,FSharpFunc<DragEventArgs,Unit>>,DragEventHandler> {
-    public override DragEventHandler Invoke(FSharpFunc<object,FSharpFunc<DragEventArgs,Unit>> callback) => new DragEventHandler(new DragEventAdapter(callback).Invoke);
-  }
-  [Serializable]
-  internal sealed class FileDropHandler {
-    public FSharpFunc<string,Unit> openFile;
-    public FileDropHandler(FSharpFunc<string,Unit> openFile) => this.openFile = openFile;
-    internal void Invoke(object sender, DragEventArgs e) {
-      // Only the first dropped path is opened; further files in the same drop are ignored, and a
-      // drop without file data does nothing.
-      if (e.Data.GetDataPresent(System.Windows.Forms.DataFormats.FileDrop)) this.openFile.Invoke(((string[])e.Data.GetData(System.Windows.Forms.DataFormats.FileDrop))[0]);
-    }
   }
 }
 namespace Animation {

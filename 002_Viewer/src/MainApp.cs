@@ -10,7 +10,10 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
+using System.Windows.Media.Imaging;
+using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
+using RuntimeHelpers = Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers;
 using FSharpx.TypeProviders.XamlProvider;
 using Application = System.Windows.Application;
 using DataFormats = System.Windows.Forms.DataFormats;
@@ -95,6 +98,32 @@ public static partial class MainApp
     internal static int ExitCode
     {
         get { return Viewer.AppState.ExitCodeValue; }
+    }
+
+    public static void drop(XamlFile window, string path)
+    {
+        timer.Stop();
+        bitmapList.Clear();
+        using (var package = Package.Open(path, FileMode.Open, FileAccess.Read))
+        {
+            frameRate.Value = int.Parse(package.PackageProperties.Description, CultureInfo.InvariantCulture);
+            LoadFrames(package, 0);
+        }
+        isAnimated.Value = bitmapList.Count > 0;
+        lastFrame.Value = -1;
+        startTime.Value = DateTime.Now.Ticks;
+        timer.Start();
+    }
+
+    public static Window loadWindow()
+    {
+        var window = new XamlFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MainWindow.xaml"));
+        var root = (Window)window.Root;
+        var menuItem = (MenuItem)window.FindName("OpenMenuItem");
+        CommonExtensions.AddToObservable(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new TimerTickAdder(), new TimerTickRemover(), new EventHandlerFactory()), new WindowArgsHandler(window));
+        CommonExtensions.AddToObservable(RuntimeHelpers.CreateEvent<RoutedEventHandler, RoutedEventArgs>(new MenuItemClickAdder(menuItem), new MenuItemClickRemover(menuItem), new RoutedEventHandlerFactory()), new OpenFileHandler(window));
+        RuntimeHelpers.CreateEvent<DragEventHandler, DragEventArgs>(new DropAdder(root), new DropRemover(root), new DragEventHandlerFactory()).AddHandler(new DragEventHandler(new FileDropHandler(window).Invoke));
+        return root;
     }
 
     [Serializable]
@@ -188,6 +217,24 @@ public static partial class MainApp
         internal WindowArgsHandler(XamlFile window)
         {
             this.window = window;
+        }
+
+        public override Unit Invoke(EventArgs e)
+        {
+            if (MainApp.isAnimated.Value)
+            {
+                // The frame due follows the clock, not the tick count, and wraps round the list.
+                var frame = (int)((DateTime.Now.Ticks - MainApp.startTime.Value) * MainApp.frameRate.Value / TimeSpan.TicksPerSecond % MainApp.bitmapList.Count);
+                if (frame != MainApp.lastFrame.Value)
+                {
+                    MainApp.lastFrame.Value = frame;
+                    var stream = MainApp.bitmapList[frame];
+                    stream.Position = 0L;
+                    var decoder = new WmpBitmapDecoder(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                    ((Image)window.FindName("FrameImage")).Source = decoder.Frames[0];
+                }
+            }
+            return null;
         }
     }
 
