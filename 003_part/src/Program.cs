@@ -7,10 +7,60 @@ using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Collections;
 
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Diagnostics;
+using System.Globalization;
 
 public static class Program
 {
+    /// <summary>
+    /// Encodes frame_0001.png, frame_0002.png and on, while the files exist, into the -o package as
+    /// the JPEG XR parts "/0.jxr", "/1.jxr" and on, with the -r frame rate as its Description.
+    /// </summary>
+    public static int Main(string[] argv)
+    {
+        CommandLineOptions options;
+        Tuple<string, string, int> inputName;
+        try
+        {
+            options = parseCommands(ListModule.OfArray(argv), new CommandLineOptions("", "", 0.9f, 24, PixelFormats.Bgr32));
+            inputName = parseInputFileName(options.importFilePath);
+        }
+        catch (BadFileNameException e)
+        {
+            Console.Error.WriteLine(e.Data0);
+            return 1;
+        }
+        catch (Exception e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+
+        // The number keeps the width of the first name's, so leading zeros carry on.
+        string digits = "D" + (options.importFilePath.Length - inputName.Item1.Length - inputName.Item2.Length).ToString(CultureInfo.InvariantCulture);
+        using (Package package = Package.Open(options.exportFilePath, FileMode.Create))
+        {
+            package.PackageProperties.Description = options.frameRate.ToString(CultureInfo.InvariantCulture);
+            int frame = 0;
+            string fileName;
+            while (File.Exists(fileName = inputName.Item1 + (inputName.Item3 + frame).ToString(digits, CultureInfo.InvariantCulture) + inputName.Item2))
+            {
+                BitmapSource bitmap;
+                using (FileStream input = File.OpenRead(fileName))
+                    bitmap = new PngBitmapDecoder(input, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
+                WmpBitmapEncoder encoder = new WmpBitmapEncoder();
+                encoder.ImageQualityLevel = options.quality;
+                encoder.Frames.Add(BitmapFrame.Create(new FormatConvertedBitmap(bitmap, options.format, null, 0.0)));
+                Uri partUri = new Uri("/" + frame.ToString(CultureInfo.InvariantCulture) + ".jxr", UriKind.Relative);
+                using (Stream output = package.CreatePart(partUri, "image/vnd.ms-photo").GetStream())
+                    encoder.Save(output);
+                frame++;
+            }
+        }
+        return 0;
+    }
+
     /// <summary>
     /// Matching is exact and case-sensitive. Any name not listed throws.
     /// </summary>
