@@ -27,7 +27,7 @@ static public partial class MainApp {
     /// Builds a relative part URI from the number formatted with the invariant culture, e.g. 12
     /// gives "/12.jxr", so part names do not depend on the user's locale.
     /// </summary>
-    public override Uri Invoke(int num) => new Uri("/" + (((object)num != null) ? (((object)num is IFormattable) ? ((IFormattable)((object)num)).ToString(null,CultureInfo.InvariantCulture) : ((object)num).ToString()) : "") + ".jxr",UriKind.Relative);
+    public override Uri Invoke(int num) => new Uri("/" + num.ToString(CultureInfo.InvariantCulture) + ".jxr",UriKind.Relative);
   }
   [Serializable]
   internal class FrameCopier : FSharpFunc<int,Unit> {

@@ -68,12 +68,12 @@ public static partial class MainApp
     {
         // Invariant culture keeps the digits plain, with no group separators, so frame 12 maps to
         // "/12.jxr" on every locale.
-        string uriString = (string.Concat(new[]
+        string uriString = string.Concat(new[]
         {
             "/",
-            num != null ? ((IFormattable)num).ToString(null, CultureInfo.InvariantCulture) : "",
+            num.ToString(CultureInfo.InvariantCulture),
             ".jxr"
-        }));
+        });
         // Package part names must be relative URIs that start with a slash.
         return new Uri(uriString, UriKind.Relative);
     }
@@ -325,8 +325,8 @@ public static partial class MainApp
         public override Unit Invoke(RoutedEventArgs o)
         {
             var openFileDialog = new OpenFileDialog();
-            openFileDialog.Filter = ("Animated JEPG XR files (*.ajxr)|*.ajxr");
-            var result = openFileDialog.ShowDialog();
+            openFileDialog.Filter = "Animated JEPG XR files (*.ajxr)|*.ajxr";
+            openFileDialog.ShowDialog();
             // Only a path that exists is passed on, so a cancelled dialog or a vanished file loads
             // nothing.
             if (System.IO.File.Exists(openFileDialog.FileName))
