@@ -64,9 +64,8 @@ public static class Program
     /// <summary>
     /// Matching is exact and case-sensitive. Any name not listed throws.
     /// </summary>
-    public static PixelFormat getPixelFormat(string str)
+    public static PixelFormat getPixelFormat(string formatName)
     {
-        string formatName = str;
         return string.Equals(formatName, "Bgr101010") ? PixelFormats.Bgr101010 : (string.Equals(formatName, "Bgr24") ? PixelFormats.Bgr24 : (string.Equals(formatName, "Bgr32") ? PixelFormats.Bgr32 : (string.Equals(formatName, "Bgr555") ? PixelFormats.Bgr555 : (string.Equals(formatName, "Bgr565") ? PixelFormats.Bgr565 : (string.Equals(formatName, "Bgra32") ? PixelFormats.Bgra32 : (string.Equals(formatName, "BlackWhite") ? PixelFormats.BlackWhite : (string.Equals(formatName, "Cmyk32") ? PixelFormats.Cmyk32 : (string.Equals(formatName, "Gray16") ? PixelFormats.Gray16 : (string.Equals(formatName, "Gray8") ? PixelFormats.Gray8 : (string.Equals(formatName, "Gray32Float") ? PixelFormats.Gray32Float : (string.Equals(formatName, "Rgb128Float") ? PixelFormats.Rgb128Float : (string.Equals(formatName, "Rgb24") ? PixelFormats.Rgb24 : (string.Equals(formatName, "Rgb48") ? PixelFormats.Rgb48 : (string.Equals(formatName, "Rgba128Float") ? PixelFormats.Rgba128Float : (string.Equals(formatName, "Rgba64") ? PixelFormats.Rgba64 : throw new Exception("Invalid pixel format"))))))))))))))));
     }
 
@@ -128,8 +127,9 @@ public static class Program
 
     /// <summary>
     /// Splits a frame name into its prefix (keeping the last underscore), its extension and its
-    /// frame number. For example, "frame_0012.png" gives num1 = 6 and num2 = 10, which yields
-    /// ("frame_", ".png", 12). Leading zeros are lost, so the padding width is not returned.
+    /// frame number. For example, "frame_0012.png" gives numberStart = 6 and extensionStart = 10,
+    /// which yields ("frame_", ".png", 12). Leading zeros are lost, so the padding width is not
+    /// returned.
     /// </summary>
     public static Tuple<string, string, int> parseInputFileName(string fileName)
     {
@@ -139,12 +139,12 @@ public static class Program
             throw new BadFileNameException("Input file name is not in the correct format.");
         
         // The last underscore is used, so the prefix itself may contain underscores.
-        int num1 = fileName.LastIndexOf('_') + 1;
-        int num2 = fileName.LastIndexOf(".png");
+        int numberStart = fileName.LastIndexOf('_') + 1;
+        int extensionStart = fileName.LastIndexOf(".png");
         // A name with nothing between the underscore and ".png", or with non-digits there, makes
         // `int.Parse` throw `FormatException`.
-        int num3 = int.Parse(fileName.Substring(num1, num2 - num1));
-        return new Tuple<string, string, int>(fileName.Substring(0, num1), fileName.Substring(num2, fileName.Length - num2), num3);
+        int number = int.Parse(fileName.Substring(numberStart, extensionStart - numberStart));
+        return new Tuple<string, string, int>(fileName.Substring(0, numberStart), fileName.Substring(extensionStart, fileName.Length - extensionStart), number);
     }
 
     [Serializable]
