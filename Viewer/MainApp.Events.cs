@@ -16,10 +16,10 @@ static public partial class MainApp {
     internal void Invoke(object sender, EventArgs e) => FSharpFunc<object,System.EventArgs>.InvokeFast<Unit>(callback,sender,e);
   }
   [Serializable]
-  internal partial class WindowCallback : FSharpFunc<EventArgs,Unit> {
+  internal class TimerTickCallback : FSharpFunc<EventArgs,Unit> {
     public readonly XamlFile window;
-    internal WindowCallback(XamlFile window) => this.window = window;
-    public override Unit Invoke(EventArgs e) => new WindowArgsHandler(this.window).Invoke(e);
+    internal TimerTickCallback(XamlFile window) => this.window = window;
+    public override Unit Invoke(EventArgs e) => new TimerTickHandler(this.window).Invoke(e);
   }
   [Serializable]
   internal class FrameUriBuilder : FSharpFunc<int,Uri> {
@@ -57,9 +57,9 @@ static public partial class MainApp {
     }
   }
   [Serializable]
-  internal partial class WindowFileCallback : FSharpFunc<string,Unit> {
+  internal class OpenFileCallback : FSharpFunc<string,Unit> {
     public readonly XamlFile window;
-    internal WindowFileCallback(XamlFile window) => this.window = window;
+    internal OpenFileCallback(XamlFile window) => this.window = window;
     public override Unit Invoke(string path) { MainApp.drop(this.window, path); return null; }
   }
   [Serializable]

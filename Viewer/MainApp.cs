@@ -120,7 +120,7 @@ public static partial class MainApp
         var window = new XamlFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MainWindow.xaml"));
         var root = (Window)window.Root;
         var menuItem = (MenuItem)window.FindName("OpenMenuItem");
-        CommonExtensions.AddToObservable(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new TimerTickAdder(), new TimerTickRemover(), new EventHandlerFactory()), new WindowArgsHandler(window));
+        CommonExtensions.AddToObservable(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new TimerTickAdder(), new TimerTickRemover(), new EventHandlerFactory()), new TimerTickHandler(window));
         CommonExtensions.AddToObservable(RuntimeHelpers.CreateEvent<RoutedEventHandler, RoutedEventArgs>(new MenuItemClickAdder(menuItem), new MenuItemClickRemover(menuItem), new RoutedEventHandlerFactory()), new OpenFileHandler(window));
         RuntimeHelpers.CreateEvent<DragEventHandler, DragEventArgs>(new DropAdder(root), new DropRemover(root), new DragEventHandlerFactory()).AddHandler(new DragEventHandler(new FileDropHandler(window).Invoke));
         return root;
@@ -210,11 +210,11 @@ public static partial class MainApp
     }
 
     [Serializable]
-    internal partial class WindowArgsHandler : FSharpFunc<EventArgs, Unit>
+    internal class TimerTickHandler : FSharpFunc<EventArgs, Unit>
     {
         public XamlFile window;
 
-        internal WindowArgsHandler(XamlFile window)
+        internal TimerTickHandler(XamlFile window)
         {
             this.window = window;
         }
